@@ -22,7 +22,7 @@ namespace System.Management
         public ManagementObjectCollection Get()
         {
             Match m = Regex.Match(query, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*'([^']*)')?\s*$", RegexOptions.IgnoreCase);
-            return new ManagementObjectCollection(ManagementObject.Instances(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value));
+            return new ManagementObjectCollection(ManagementObject.Instances(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value).Select(e => new ManagementObject(e)));
         }
 
         public void Dispose()
@@ -52,23 +52,22 @@ namespace System.Management
         public ManagementObject(string path)
         {
             Match m = Regex.Match(path, @"^(\w+)\.(\w+)='(.*)'$");
-            instance = Instances(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value).Select(o => o.instance).FirstOrDefault();
+            instance = Instances(m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value).FirstOrDefault();
         }
 
-        private ManagementObject(XElement instance)
+        internal ManagementObject(XElement instance)
         {
             this.instance = instance;
         }
 
         public object this[string propertyName] => instance?.Attribute(propertyName)?.Value;
 
-        internal static IEnumerable<ManagementObject> Instances(string className, string property, string value)
+        internal static IEnumerable<XElement> Instances(string className, string property, string value)
         {
             XElement machine = XElement.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wmi.xml"));
             return machine.Elements()
                 .Where(e => string.Equals(e.Name.LocalName, className, StringComparison.OrdinalIgnoreCase))
-                .Where(e => property == "" || string.Equals((string)e.Attribute(property), value, StringComparison.OrdinalIgnoreCase))
-                .Select(e => new ManagementObject(e));
+                .Where(e => property == "" || string.Equals((string)e.Attribute(property), value, StringComparison.OrdinalIgnoreCase));
         }
     }
 }
