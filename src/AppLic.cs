@@ -28,8 +28,7 @@ namespace MyLic
         }
         public string GetPCName()
         {
-            string pcname = System.Environment.MachineName;
-            return pcname;
+            return System.Environment.MachineName;
         }
         public string GetHardiskSerial()
         {
